@@ -237,7 +237,7 @@ public sealed class MainForm : Form
             var extension = ctx.Request.Headers["X-Image-Extension"];
             if (extension is not ".png" and not ".jpg" and not ".jpeg" and not ".webp") extension = ".png";
             temporary = Path.Combine(Path.GetTempPath(), "AnuOCR-" + Guid.NewGuid().ToString("N") + extension);
-            await using (var output = File.Create(temporary)) await ctx.Request.InputStream.CopyToAsync(output);
+            using (var output = File.Create(temporary)) await ctx.Request.InputStream.CopyToAsync(output);
             var arguments = "\"" + temporary + "\" stdout -l tel+eng --oem 1 --psm 3";
             var startInfo = new ProcessStartInfo(tesseract, arguments)
             {

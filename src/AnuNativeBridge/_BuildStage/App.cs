@@ -20,3 +20,12 @@ global using EventArgs = System.EventArgs;
 global using SizeValue = System.Drawing.Size;
 
 namespace UniToAnu;
+
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        WinFormsApp.EnableVisualStyles();
+        WinFormsApp.SetCompatibleTextRenderingDefault(false);
+    }
+}
