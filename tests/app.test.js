@@ -36,3 +36,17 @@ test('start: the page shows the product version and help, and the endpoints want
   assert.match(await page.textContent('#help'), /3\.0\.4/);
   assert.equal(await page.evaluate(() => fetch('/license-status', { method: 'POST', body: '{}' }).then(r => r.status)), 404);
 });
+
+test('convert: the reference words give their Anu codes, other text passes through, clearing clears', async () => {
+  const words = fs.readFileSync(path.join(__dirname, '../../shared/anu-reference.tsv'), 'utf8').split('\n')
+    .map(line => line.split('\t')).filter(row => row[3] === 'word');
+  assert.equal(words.length, 10);
+  for (const [telugu, anu] of words) {
+    await page.fill('#input', telugu);
+    assert.equal(await page.inputValue('#output'), anu, telugu);
+  }
+  await page.fill('#input', 'మనం and 12');
+  assert.equal(await page.inputValue('#output'), '=°#O and 12');
+  await page.fill('#input', '');
+  assert.equal(await page.inputValue('#output'), '');
+});
