@@ -1,7 +1,7 @@
 // Starts the built program on the Xvfb display and uses its page as a person would, through the stand-in's Chromium.
 const { test, before, after } = require('node:test');
 const assert = require('node:assert');
-const { spawn } = require('node:child_process');
+const { spawn, execFileSync } = require('node:child_process');
 const fs = require('node:fs'), os = require('node:os'), path = require('node:path');
 const { chromium } = require('playwright-core');
 
@@ -24,10 +24,7 @@ before(async () => {
   await page.waitForLoadState('networkidle');
 });
 
-after(() => {
-  process.kill(-app.pid);
-  fs.rmSync(home, { recursive: true, force: true });
-});
+after(() => process.kill(-app.pid));
 
 test('start: the page shows the product version and help, and the endpoints want the token', async () => {
   const body = await page.textContent('body');
@@ -49,4 +46,45 @@ test('convert: the reference words give their Anu codes, other text passes throu
   assert.equal(await page.inputValue('#output'), '=°#O and 12');
   await page.fill('#input', '');
   assert.equal(await page.inputValue('#output'), '');
+});
+
+// Does what a person does on the page and waits for the status line that answers it.
+async function status(action) {
+  await page.evaluate(() => { document.getElementById('status').textContent = ''; });
+  await action();
+  await page.waitForFunction(() => document.getElementById('status').textContent, null, { timeout: 90000 });
+  return page.textContent('#status');
+}
+
+test('copy: the output goes on the clipboard; an empty output shows the program\'s error', async () => {
+  await page.fill('#input', 'ధర్మం');
+  assert.equal(await status(() => page.click('#copy')), 'Copied.');
+  assert.equal(execFileSync('xclip', ['-o', '-selection', 'clipboard']).toString(), await page.inputValue('#output'));
+  await page.fill('#input', '');
+  assert.equal(await status(() => page.click('#copy')), 'Clipboard text is empty or too large.');
+});
+
+test('ocr: a chosen image fills the input and converts it; a file that is no image shows the error', async () => {
+  const png = await page.evaluate(() => {
+    const canvas = Object.assign(document.createElement('canvas'), { width: 900, height: 260 }), g = canvas.getContext('2d');
+    g.fillStyle = '#fff';
+    g.fillRect(0, 0, 900, 260);
+    g.fillStyle = '#000';
+    g.font = '56px "Noto Sans Telugu"';
+    g.fillText('తెలుగు భాష', 40, 90);
+    g.fillText('Unicode to Anu', 40, 200);
+    return canvas.toDataURL('image/png').split(',')[1];
+  });
+  await status(() => page.setInputFiles('#image', { name: 'scan.png', mimeType: 'image/png', buffer: Buffer.from(png, 'base64') }));
+  assert.match(await page.inputValue('#input'), /Unicode to Anu/);
+  const output = await page.inputValue('#output');
+  assert.match(output, /Unicode to Anu/);
+  assert.doesNotMatch(output, /[\u0C00-\u0C7F]/);
+  const error = await status(() => page.setInputFiles('#image', { name: 'notes.txt', mimeType: 'text/plain', buffer: Buffer.from('notes') }));
+  assert.match(error, /error/i);
+});
+
+test('update check: shows the newer version that the update server offers, with its link', async () => {
+  assert.match(await status(() => page.click('#update')), /Version 3\.1\.0 is available/);
+  assert.equal(await page.getAttribute('#status a', 'href'), 'https://app.example/UnicodeToAnu-3.1.0.exe');
 });
