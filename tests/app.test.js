@@ -88,3 +88,16 @@ test('update check: shows the newer version that the update server offers, with 
   assert.match(await status(() => page.click('#update')), /Version 3\.1\.0 is available/);
   assert.equal(await page.getAttribute('#status a', 'href'), 'https://app.example/UnicodeToAnu-3.1.0.exe');
 });
+
+test('licence: saved signed out at load, sign-in fails here, and the program decides whether it is active', async () => {
+  const saved = () => JSON.parse(fs.readFileSync(path.join(home, '.local/share/UniToAnu/license-status.json'), 'utf8'));
+  assert.deepEqual([saved().authenticated, saved().active], [false, false]);
+  await page.fill('#email', 'reader@example.com');
+  await page.fill('#password', 'secret');
+  await page.click('#signin');
+  await page.waitForFunction(() => /^Sign-in failed/.test(document.getElementById('license').textContent));
+  for (const [expiresAt, active] of [[Date.now() + 864e5, true], [Date.now() - 864e5, false]]) {
+    await page.evaluate(state => post('/license-status', JSON.stringify(state)), { authenticated: true, email: 'reader@example.com', plan: 'pro', expiresAt });
+    assert.equal(saved().active, active);
+  }
+});
