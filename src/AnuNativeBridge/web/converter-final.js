@@ -7,7 +7,8 @@
   const glyph = (sign, c) => map.signs[sign][c] ?? map.signs[sign][''];
 
   function syllable(cluster, sign) {
-    if (cluster.join('్') + sign in map.syllables) return map.syllables[cluster.join('్') + sign];
+    const whole = cluster.join('్') + sign;
+    if (whole in map.syllables) return map.syllables[whole];
     let [c, ...rest] = cluster;
     const fused = sign && map.vattus[rest.at(-1) + sign];
     if (fused) { rest = rest.slice(0, -1); sign = ''; }
