@@ -2,7 +2,7 @@
 const { test, before, after } = require('node:test');
 const assert = require('node:assert');
 const { spawn, execFileSync } = require('node:child_process');
-const fs = require('node:fs'), os = require('node:os'), path = require('node:path');
+const fs = require('node:fs'), os = require('node:os'), path = require('node:path'), net = require('node:net');
 const { chromium } = require('playwright-core');
 
 const home = fs.mkdtempSync(path.join(os.tmpdir(), 'anu-home-'));
@@ -64,7 +64,7 @@ test('copy: the output goes on the clipboard; an empty output shows the program\
   assert.equal(await status(() => page.click('#copy')), 'Clipboard text is empty or too large.');
 });
 
-test('ocr: a chosen image fills the input and converts it; a file that is no image shows the error', async () => {
+test('ocr: a chosen image fills the input and converts it; a file that is no image shows the error, and a caller that hangs up leaves the program serving', async () => {
   const png = await page.evaluate(() => {
     const canvas = Object.assign(document.createElement('canvas'), { width: 900, height: 260 }), g = canvas.getContext('2d');
     g.fillStyle = '#fff';
@@ -82,6 +82,12 @@ test('ocr: a chosen image fills the input and converts it; a file that is no ima
   assert.doesNotMatch(output, /[\u0C00-\u0C7F]/);
   const error = await status(() => page.setInputFiles('#image', { name: 'notes.txt', mimeType: 'text/plain', buffer: Buffer.from('notes') }));
   assert.match(error, /error/i);
+  const token = new URL(page.url()).searchParams.get('token');
+  await new Promise(resolve => net.connect(17865, '127.0.0.1', function () {
+    this.write(`POST /ocr HTTP/1.1\r\nHost: 127.0.0.1\r\nOrigin: http://127.0.0.1:17865\r\nX-Anu-Token: ${token}\r\nContent-Length: 5\r\n\r\nnotes`);
+    setTimeout(() => resolve(this.resetAndDestroy()), 10);
+  }));
+  assert.equal(await page.evaluate(() => fetch('/', { signal: AbortSignal.timeout(5000) }).then(r => r.status)), 200);
 });
 
 test('update check: shows the newer version that the update server offers, with its link', async () => {

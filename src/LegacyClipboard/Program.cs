@@ -5,7 +5,7 @@ using System.Text;
 namespace UniToAnu;
 
 // Puts Anu text on the Windows clipboard in the legacy formats: CF_TEXT (Windows-1252 bytes, the Anu fonts are ANSI fonts),
-// CF_UNICODETEXT and, with an alignment (left, center, right), "Rich Text Format". Args: base64 of UTF-8 text [alignment].
+// CF_UNICODETEXT and, with an alignment (left, center, right), "Rich Text Format". Input: base64 of UTF-8 text. Args: [alignment].
 internal static class LegacyClipboard
 {
     private const uint CfText = 1, CfUnicodeText = 13, GmemMoveable = 2;
@@ -14,7 +14,7 @@ internal static class LegacyClipboard
     {
         try
         {
-            var text = Encoding.UTF8.GetString(Convert.FromBase64String(args[0]));
+            var text = Encoding.UTF8.GetString(Convert.FromBase64String(Console.In.ReadToEnd()));
             var ansi = Encoding.GetEncoding(1252);
             if (!OpenClipboard(IntPtr.Zero)) return 1;
             try
@@ -22,7 +22,7 @@ internal static class LegacyClipboard
                 if (!EmptyClipboard()) return 1;
                 Set(CfText, ansi.GetBytes(text + "\0"));
                 Set(CfUnicodeText, Encoding.Unicode.GetBytes(text + "\0"));
-                if (args.Length > 1) Set(RegisterClipboardFormat("Rich Text Format"), Encoding.ASCII.GetBytes(Rtf(ansi.GetBytes(text), args[1]) + "\0"));
+                if (args.Length > 0) Set(RegisterClipboardFormat("Rich Text Format"), Encoding.ASCII.GetBytes(Rtf(ansi.GetBytes(text), args[0]) + "\0"));
             }
             finally { CloseClipboard(); }
             return 0;

@@ -113,7 +113,7 @@ public sealed class MainForm : Form
             }
             catch (Exception ex)
             {
-                if (ctx is not null) Write(ctx, 500, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(ex.Message));
+                try { if (ctx is not null) Write(ctx, 500, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(ex.Message)); } catch { }
             }
         }
     }
@@ -170,13 +170,16 @@ public sealed class MainForm : Form
         var text = await reader.ReadToEndAsync();
         var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
         var alignment = ctx.Request.Headers["X-Anu-Display"];
-        var helperArguments = string.IsNullOrEmpty(alignment) ? encoded : encoded + " " + alignment;
+        var helperArguments = alignment ?? "";
         using var helper = Process.Start(new ProcessStartInfo(helperPath, helperArguments)
         {
             UseShellExecute = false,
             CreateNoWindow = true,
-            WindowStyle = ProcessWindowStyle.Hidden
+            WindowStyle = ProcessWindowStyle.Hidden,
+            RedirectStandardInput = true
         }) ?? throw new InvalidOperationException("Clipboard helper could not start.");
+        helper.StandardInput.Write(encoded);
+        helper.StandardInput.Close();
         if (!helper.WaitForExit(30000))
         {
             try { helper.Kill(); } catch { }
