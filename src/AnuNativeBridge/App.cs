@@ -11,13 +11,9 @@ global using System.Threading.Tasks;
 global using Microsoft.Web.WebView2.Core;
 global using Microsoft.Web.WebView2.WinForms;
 global using WinFormsApp = System.Windows.Forms.Application;
-global using Control = System.Windows.Forms.Control;
 global using Form = System.Windows.Forms.Form;
 global using FormWindowState = System.Windows.Forms.FormWindowState;
 global using DockStyle = System.Windows.Forms.DockStyle;
-global using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-global using EventArgs = System.EventArgs;
-global using SizeValue = System.Drawing.Size;
 
 namespace UniToAnu;
 

@@ -1,10 +1,4 @@
-using System.Diagnostics;
-using System.Net;
-using System.Reflection;
 using System.Net.Http;
-using System.Text;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace UniToAnu;
 
