@@ -145,7 +145,7 @@ public sealed class MainForm : Form
         {
             var text = Encoding.UTF8.GetString(bytes)
                 .Replace("PRO VERSION", "")
-                .Replace("Version 1.0.0", "Version 3.0.4")
+                .Replace("Version 1.0.0", "Version " + WinFormsApp.ProductVersion)
                 .Replace("</body>", "<script>window.fetch=(function(original){return function(input,init){if(init&&init.headers&&init.headers['X-Anu-Display']&&init.headers['X-Anu-Display'].length>4096){init.headers['X-Anu-Display']='';}return original.call(this,input,init);};})(window.fetch);</script><script src=\"/help-suggestions.js\"></script></body>");
             bytes = Encoding.UTF8.GetBytes(text);
         }
